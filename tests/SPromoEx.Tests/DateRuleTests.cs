@@ -28,5 +28,34 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Assert.False(SPromoEx.CheckDate("D2", new DateTime(2026, 4, 5), ref spDateType));
             Assert.False(SPromoEx.CheckDate("D2", new DateTime(2025, 3, 5), ref spDateType));
         }
+
+        [Fact]
+        public void CheckWeekCountsMondayAs1AndSundayAs7()
+        {
+            DateTime monday = new DateTime(2026, 12, 14);
+            Db.Rule("W0", 1, monday, monday.AddDays(7));
+            Assert.True(SPromoEx.CheckWeek("W0", monday.AddDays(2)));
+            Db.Rule("W1", 1, monday, monday.AddDays(7));
+            Db.Row("SPromoExWeek", "W1", 1);
+            Db.Row("SPromoExWeek", "W1", 7);
+            Assert.True(SPromoEx.CheckWeek("W1", monday));
+            Assert.True(SPromoEx.CheckWeek("W1", monday.AddDays(6)));
+            Assert.False(SPromoEx.CheckWeek("W1", monday.AddDays(1)));
+            Assert.False(SPromoEx.CheckWeek("W1", monday.AddDays(5)));
+        }
+
+        [Fact]
+        public void CheckTimeTakesBothEndsOfAnHourRange()
+        {
+            DateTime day = new DateTime(2026, 12, 14);
+            Db.Rule("T0", 1, day, day.AddDays(1));
+            Assert.True(SPromoEx.CheckTime("T0", day.AddHours(3)));
+            Db.Rule("T1", 1, day, day.AddDays(1));
+            Db.Row("SPromoExTime", "T1", "09:00", "18:00");
+            Assert.True(SPromoEx.CheckTime("T1", day.AddHours(9)));
+            Assert.True(SPromoEx.CheckTime("T1", day.AddHours(18)));
+            Assert.False(SPromoEx.CheckTime("T1", day.AddHours(18).AddMinutes(1)));
+            Assert.False(SPromoEx.CheckTime("T1", day.AddHours(9).AddMinutes(-1)));
+        }
     }
 }
