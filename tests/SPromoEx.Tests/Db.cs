@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using MySqlConnector;
 using Xunit;
@@ -45,6 +46,14 @@ namespace Dorvitec.Business.SPromoEx.Tests
         public static void Prop(string id, string name, string value)
         {
             Row("SPromoExProp", id, name, value);
+        }
+
+        /// <summary>The SPromoID of each listed rule.</summary>
+        public static List<string> IDs(DataTable list)
+        {
+            List<string> ids = new List<string>();
+            foreach (DataRow dr in list.Rows) ids.Add((string)dr["SPromoID"]);
+            return ids;
         }
 
         /// <summary>An empty sale, in the caller's columns.</summary>

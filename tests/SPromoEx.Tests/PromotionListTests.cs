@@ -7,13 +7,6 @@ namespace Dorvitec.Business.SPromoEx.Tests
 {
     public class PromotionListTests
     {
-        static List<string> IDs(DataTable list)
-        {
-            List<string> ids = new List<string>();
-            foreach (DataRow dr in list.Rows) ids.Add((string)dr["SPromoID"]);
-            return ids;
-        }
-
         /// <summary>A rule of type 1, valid in March 2026, with the given date type.</summary>
         static void Rule(string id, string spDateType, int type = 1, int posted = 1, int cancel = 0)
         {
@@ -58,12 +51,12 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Rule("LUnitPrice", "1");
             Db.Prop("LUnitPrice", "IsUnitPriceType", "1");
 
-            List<string> member = IDs(SPromoEx.GetSPromoExList(wednesday, "LC1", "V1"));
+            List<string> member = Db.IDs(SPromoEx.GetSPromoExList(wednesday, "LC1", "V1"));
             foreach (string id in new[] { "L1", "L2", "LWednesday", "LAllDay", "LVip", "LClass" })
                 Assert.Contains(id, member);
             foreach (string id in new[] { "LUnposted", "LCancelled", "LNoDateType", "LLapsed", "L2OtherDay", "LMonday", "LNoTime", "LOtherClass", "L18", "LUnitPrice" })
                 Assert.DoesNotContain(id, member);
-            List<string> guest = IDs(SPromoEx.GetSPromoExList(wednesday, "LC1", ""));
+            List<string> guest = Db.IDs(SPromoEx.GetSPromoExList(wednesday, "LC1", ""));
             Assert.Contains("L1", guest);
             Assert.DoesNotContain("LVip", guest);
         }

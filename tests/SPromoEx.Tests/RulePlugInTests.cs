@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using Dorvitec.DB;
 using Xunit;
@@ -21,13 +20,6 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Db.Prop(id, "SpDateType", "1");
             Db.Prop(id, "Discount", "0.8");
             Db.Row("SPromoExGoodsContent", id, 1, "Class_ID", contentClass);
-        }
-
-        static List<string> IDs(DataTable list)
-        {
-            List<string> ids = new List<string>();
-            foreach (DataRow dr in list.Rows) ids.Add((string)dr["SPromoID"]);
-            return ids;
         }
 
         [Fact]
@@ -57,7 +49,7 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Db.Line(sale, "XG3", "销售", 1, 10M);
 
             DataTable list = SPromoEx.GetSPromoExList(Wednesday, "XC1", sale, "V1");
-            Assert.Equal(new[] { "X1" }, IDs(list));
+            Assert.Equal(new[] { "X1" }, Db.IDs(list));
             Assert.Empty(SPromoEx.GetSPromoExList(Wednesday, "XC1", sale, "").Rows);
             Assert.False(sale.Columns.Contains("_IsCondition"));
             Assert.False(sale.Columns.Contains("_IsContent"));
@@ -101,7 +93,7 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Db.Line(sale, "EG2", "销售", 1, 20M);
             Db.Line(sale, "EG3", "销售", 1, 30M);
             DataTable list = SPromoEx.GetSPromoExList(Wednesday, "", sale, "V1");
-            Assert.Equal(new[] { "E1" }, IDs(list));
+            Assert.Equal(new[] { "E1" }, Db.IDs(list));
 
             decimal discount;
             DataTable detail = SPromoEx.ExecSPromoEx(list, sale, "V1", 2, 0, out discount).Tables["Detail"];
