@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Runs a command beside a throw-away MariaDB server, the stand-in for the engine's SQL Server:
 # makes a data directory in a temporary folder, starts mariadbd on a unix socket there, creates
-# the database from src/SPromoEx/schema.sql, exports SPROMOEX_DB (the connection string) and
-# MONO_IOMAP=all, runs the command, stops the server and exits with the command's status.
+# the database spromoex from src/SPromoEx/schema.sql, exports SPROMOEX_DB (the connection string),
+# MONO_IOMAP=all and MYSQL_UNIX_PORT (for the mariadb client), runs the command, stops the server
+# and exits with the command's status.
 # Usage: stubs/with-db.sh COMMAND [ARGS...]
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
