@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using Dorvitec.DB;
 using Xunit;
@@ -43,20 +44,28 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Db.Row("SPromoExGoodsCondition", "X1", 1, "Class_ID", "XB");
             Rule("XNotInSale", "XC");
             Rule("XNoPlugIn", "XA", 3);
+            Rule("XAnyGroup", "XA");
+            Db.Prop("XAnyGroup", "GoodsContentGroupType", "1");
+            Db.Row("SPromoExGoodsContent", "XAnyGroup", 2, "Class_ID", "XC");
+            Rule("XEveryGroup", "XA");
+            Db.Prop("XEveryGroup", "GoodsContentGroupType", "2");
+            Db.Row("SPromoExGoodsContent", "XEveryGroup", 2, "Class_ID", "XC");
             DataTable sale = Db.Sale();
             Db.Line(sale, "XG1", "销售", 1, 10M);
             Db.Line(sale, "XG2", "销售", 1, 10M);
             Db.Line(sale, "XG3", "销售", 1, 10M);
 
             DataTable list = SPromoEx.GetSPromoExList(Wednesday, "XC1", sale, "V1");
-            Assert.Equal(new[] { "X1" }, Db.IDs(list));
+            List<string> ids = Db.IDs(list);
+            ids.Sort(StringComparer.Ordinal);
+            Assert.Equal(new[] { "X1", "XAnyGroup" }, ids);
             Assert.Empty(SPromoEx.GetSPromoExList(Wednesday, "XC1", sale, "").Rows);
             Assert.False(sale.Columns.Contains("_IsCondition"));
             Assert.False(sale.Columns.Contains("_IsContent"));
             Assert.Equal(1, SPromoEx.GetWhere("X1").Rows.Count);
 
             DataTable props = SPromoEx.GetSPromoExProp(list);
-            Assert.Equal(2, props.Rows.Count);
+            Assert.Equal(5, props.Rows.Count);
             Assert.Single(props.Select("SPromoID='X1' AND Name='Discount' AND Value='0.8'"));
         }
 
