@@ -2855,7 +2855,7 @@ namespace Dorvitec.Business.SPromoEx
 
         /// <summary>
         /// Builds the stored customer filter. Within a group every field must match one of the
-        /// group's values (AND). Groups are alternatives (OR). The alias ct must be the Customer
+        /// group's values for that field (AND). Groups are alternatives (OR). The alias ct must be the Customer
         /// table in the query that runs it. An empty string means all customers.
         /// </summary>
         public static string GetCustomerWhere(string spromoID)
@@ -2904,7 +2904,7 @@ namespace Dorvitec.Business.SPromoEx
                     {
                         string field = ConvertService.ConvertToString(dr1[0]);
                         sbItem.AppendLine("AND EXISTS(SELECT * FROM [SPromoExCustomer]");
-                        sbItem.AppendFormat("WHERE SPromoID='{0}' AND GroupID={1}\n", spromoIDText, gID);
+                        sbItem.AppendFormat("WHERE SPromoID='{0}' AND GroupID={1} AND FieldName='{2}'\n", spromoIDText, gID, field.Replace("'", "''"));
                         sbItem.AppendFormat("AND Value=[{0}].[{1}])\n", SPromoEx.CustomerAlias, field);
                     }
                     if (sbItem.Length >= 1)
@@ -2983,7 +2983,7 @@ namespace Dorvitec.Business.SPromoEx
                     {
                         string field = ConvertService.ConvertToString(dr1[0]);
                         sbItem.AppendLine("AND EXISTS(SELECT * FROM [SPromoExGoodsCondition]");
-                        sbItem.AppendFormat("WHERE SPromoID='{0}' AND GroupID={1}\n", spromoIDText, gID);
+                        sbItem.AppendFormat("WHERE SPromoID='{0}' AND GroupID={1} AND FieldName='{2}'\n", spromoIDText, gID, field.Replace("'", "''"));
                         sbItem.AppendFormat("AND Value=[{0}].[{1}])\n", //s该处条件只有销售商品才有持续性，故取销售商品
                             SPromoEx.GoodsAlias, field);
                     }
@@ -3077,7 +3077,7 @@ namespace Dorvitec.Business.SPromoEx
                     {
                         string field = ConvertService.ConvertToString(dr1[0]);
                         sbItem.AppendLine("AND EXISTS(SELECT * FROM [SPromoExGoodsContent]");
-                        sbItem.AppendFormat("WHERE SPromoID='{0}' AND GroupID={1}\n", spromoIDText, gID);
+                        sbItem.AppendFormat("WHERE SPromoID='{0}' AND GroupID={1} AND FieldName='{2}'\n", spromoIDText, gID, field.Replace("'", "''"));
                         sbItem.AppendFormat("AND Value=[{0}].[{1}])\n", SPromoEx.GoodsAlias, field);
                     }
                     if (sbItem.Length >= 1)

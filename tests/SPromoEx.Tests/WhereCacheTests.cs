@@ -46,5 +46,30 @@ namespace Dorvitec.Business.SPromoEx.Tests
             Assert.Equal(conditionWhere, wheres.Rows[0]["GoodsConditionWhere"]);
             Assert.Equal(contentWhere, wheres.Rows[0]["GoodsContentWhere"]);
         }
+
+        [Fact]
+        public void FiltersMatchEachFieldOnlyOnThatFieldsValues()
+        {
+            // Customer, goods and class codes may be the same text.
+            DateTime day = new DateTime(2026, 12, 14);
+            Db.Row("Customer", "01", "01");
+            Db.Row("Goods", "01", "01");
+            Db.Rule("F2", 1, day, day.AddDays(1));
+            foreach (string table in new[] { "SPromoExCustomer", "SPromoExGoodsCondition", "SPromoExGoodsContent" })
+                Db.Row(table, "F2", 1, "Class_ID", "02");
+            Db.Row("SPromoExCustomer", "F2", 1, "Customer_ID", "01");
+            Db.Row("SPromoExGoodsCondition", "F2", 1, "Goods_No", "01");
+            Db.Row("SPromoExGoodsContent", "F2", 1, "Goods_No", "01");
+            DataTable sale = Db.Sale();
+            Db.Line(sale, "01", "销售", 1, 10M);
+            DataAccess da = new DataAccess();
+            da.ManualConnection = true;
+            string tmpDetail = da.DataTableToSqlTmpTable(string.Empty, sale);
+
+            Assert.False(SPromoEx.CheckCustomer(da, "F2", "01", SPromoEx.GetCustomerWhere("F2")));
+            Assert.False(SPromoEx.CheckConditionGoods(da, "F2", tmpDetail, SPromoEx.GetGoodsConditionWhere("F2")));
+            Assert.False(SPromoEx.CheckContentGoods(da, "F2", tmpDetail, SPromoEx.GetGoodsContentWhere("F2")));
+            da.Close();
+        }
     }
 }
