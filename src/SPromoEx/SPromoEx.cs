@@ -2132,16 +2132,21 @@ namespace Dorvitec.Business.SPromoEx
                     CalByDiscountPrice(dr1, discountDigit, discountPriceType);
                     if (ConvertService.ConvertToString(dr1["lSale"]) == "促销")
                     {
+                        // A line the promotion left at price zero keeps the label 促销0, and the
+                        // later promotions' preparation, which only flags lSale='销售' rows,
+                        // passes it over.
                         if (ConvertService.ConvertToDecimal(dr1["RetailPriceUP"]) == 0)
                         {
                             dr1["lSale"] = "促销0";
                         }
-                        // Promoted lines are turned back into ordinary sale lines after each
-                        // promotion, so the next promotion's preparation, which only flags
-                        // lSale='销售' rows, still sees them. _IsSPromo keeps the fact that they
-                        // were promoted.
-                        dr1["lSale"] = "销售";
-                        dr1["_IsSPromo"] = 1;
+                        // Other promoted lines are turned back into ordinary sale lines after
+                        // each promotion, so the next promotion's preparation still sees them.
+                        // _IsSPromo keeps the fact that they were promoted.
+                        else
+                        {
+                            dr1["lSale"] = "销售";
+                            dr1["_IsSPromo"] = 1;
+                        }
                     }
                 }
                 #endregion 合并
@@ -2157,8 +2162,9 @@ namespace Dorvitec.Business.SPromoEx
             foreach (DataRow dr in dtResult.Rows)
             {
                 CalByDiscountPrice(dr, discountDigit, discountPriceType);
-                // This restores the promotion label on every line that any promotion touched,
-                // using the flag kept across the loop, before the helper columns are dropped.
+                // This restores the promotion label on every line that any promotion touched and
+                // that kept a price, using the flag kept across the loop, before the helper
+                // columns are dropped.
                 if (ConvertService.ConvertToInt(dr["_IsSPromo"]) == 1)
                     dr["lSale"] = "促销";
             }
