@@ -50,22 +50,26 @@ namespace Dorvitec.Business.SPromoEx
         public static ISPromoEx LoadSPromoEx(int id)
         {
             // Rule implementations are cached per type ID for the life of the process. A failed
-            // load is not cached and is tried again on the next call.
-            if (DictSPromoEx.ContainsKey(id)) return DictSPromoEx[id];
-            // The class name and the assembly file name must be identical, for example
-            // Dorvitec.Business.SPromoEx3 in bin\Dorvitec.Business.SPromoEx3.dll.
-            string className = string.Format("Dorvitec.Business.SPromoEx{0}", id);
-            string assemblyPath = className + ".dll";
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            assemblyPath = baseDir + @"\bin\" + assemblyPath;
-            if (!File.Exists(assemblyPath)) return null;
-            Assembly assembly = System.Reflection.Assembly.LoadFrom(assemblyPath);
-            // CreateInstance returns null when the assembly has no such type. The cast throws if
-            // the type exists but does not implement ISPromoEx.
-            ISPromoEx ret = (ISPromoEx)assembly.CreateInstance(className);
-            if (ret == null) return null;
-            DictSPromoEx[id] = ret;
-            return ret;
+            // load is not cached and is tried again on the next call. The lock keeps concurrent
+            // callers from writing the shared cache at the same time.
+            lock (DictSPromoEx)
+            {
+                if (DictSPromoEx.ContainsKey(id)) return DictSPromoEx[id];
+                // The class name and the assembly file name must be identical, for example
+                // Dorvitec.Business.SPromoEx3 in bin\Dorvitec.Business.SPromoEx3.dll.
+                string className = string.Format("Dorvitec.Business.SPromoEx{0}", id);
+                string assemblyPath = className + ".dll";
+                string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+                assemblyPath = baseDir + @"\bin\" + assemblyPath;
+                if (!File.Exists(assemblyPath)) return null;
+                Assembly assembly = System.Reflection.Assembly.LoadFrom(assemblyPath);
+                // CreateInstance returns null when the assembly has no such type. The cast throws
+                // if the type exists but does not implement ISPromoEx.
+                ISPromoEx ret = (ISPromoEx)assembly.CreateInstance(className);
+                if (ret == null) return null;
+                DictSPromoEx[id] = ret;
+                return ret;
+            }
         }
 
         /// <summary>
