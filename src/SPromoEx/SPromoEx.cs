@@ -285,7 +285,6 @@ namespace Dorvitec.Business.SPromoEx
                     DataRow dr1 = dt.Rows[i];
                     string spromoID = ConvertService.ConvertToString(dr1["SPromoID"]);
                     int spTypeID = ConvertService.ConvertToInt(dr1["SPromoTypeID"]);
-                    int sdt = ConvertService.ConvertToInt(dr1[SPromoEx.SpDateTypeProperName]);
                     // Built filter strings are kept in SPromoExWhere and reused as they are once a
                     // row exists there. New strings are built and stored only when the rule has no
                     // cached row.
@@ -371,7 +370,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name AND Value=@Value");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[3];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -422,7 +420,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name AND Value=@Value");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[3];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -472,7 +469,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name AND Value=@Value");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[3];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -510,7 +506,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name AND Value=@Value");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[3];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -548,7 +543,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name AND Value=@Value");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[3];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1051,7 +1045,6 @@ namespace Dorvitec.Business.SPromoEx
             // Only the date part is compared. The rule is valid from TakeEffectDate inclusive to
             // LapseDate exclusive.
             sbSQL.AppendLine("AND a.TakeEffectDate<=@Date AND A.LapseDate>@Date");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1089,7 +1082,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.Length = 0;
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExYear A");
             sbSQL.AppendLine("WHERE a.SPromoID=@SPromoID AND [Year]=@Year");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1105,7 +1097,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.Length = 0;
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExMonth A");
             sbSQL.AppendLine("WHERE a.SPromoID=@SPromoID AND [Month]=@Month");
-            strSQL = sbSQL.ToString();
             spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1121,7 +1112,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.Length = 0;
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExDay A");
             sbSQL.AppendLine("WHERE a.SPromoID=@SPromoID AND [Day]=@Day");
-            strSQL = sbSQL.ToString();
             spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1160,7 +1150,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExWeek A");
             sbSQL.AppendLine("WHERE a.SPromoID=@SPromoID");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[1];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1175,7 +1164,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.Length = 0;
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExWeek A");
             sbSQL.AppendLine("WHERE a.SPromoID=@SPromoID AND a.Week=@Week");
-            strSQL = sbSQL.ToString();
             spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1235,7 +1223,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExTime A");
             sbSQL.AppendLine("WHERE a.SPromoID=@SPromoID");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[1];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1251,7 +1238,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExTime A");
             sbSQL.AppendLine("WHERE A.SPromoID=@SPromoID");
             sbSQL.AppendLine("AND A.StartTime<=@Time AND A.EndTime>=@Time");
-            strSQL = sbSQL.ToString();
             spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1292,7 +1278,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.Length = 0;
             sbSQL.AppendLine("SELECT Value FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1342,7 +1327,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT Value FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1378,7 +1362,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT Value FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[2];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1413,7 +1396,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExCustomer");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[1];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -1450,7 +1432,6 @@ namespace Dorvitec.Business.SPromoEx
             else
                 sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExGoodsContent");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[1];
             spars[0] = dataAccess.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -2337,7 +2318,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT Value FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[2];
             spars[0] = da.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -2581,7 +2561,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT BalanceDiscount FROM SPromoEx");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[1];
             spars[0] = da.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -2603,7 +2582,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT COUNT(0) FROM SPromoExProp");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID AND Name=@Name AND Value=@Value");
-            string strSQL = sbSQL.ToString();
             IDataParameter[] spars = new IDataParameter[3];
             spars[0] = da.AddParameter("@SPromoID", DataAccess.DataType.String);
             spars[0].Value = spromoID;
@@ -2818,7 +2796,6 @@ namespace Dorvitec.Business.SPromoEx
             StringBuilder sbSQL = new StringBuilder();
             sbSQL.AppendLine("SELECT * FROM SPromoExWhere");
             sbSQL.AppendLine("WHERE SPromoID=@SPromoID");
-            string strSQL = sbSQL.ToString();
             DataAccess da = new DataAccess();
             IDataParameter[] spars = new IDataParameter[1];
             spars[0] = da.AddParameter("@SPromoID", DataAccess.DataType.String);
@@ -2844,7 +2821,6 @@ namespace Dorvitec.Business.SPromoEx
             sbSQL.AppendLine("ELSE");
             sbSQL.AppendLine("INSERT INTO SPromoExWhere(SPromoID,CustomerWhere,GoodsConditionWhere,GoodsContentWhere)");
             sbSQL.AppendLine("VALUES(@SPromoID,@cw,@gcdw,@gctw)");
-            string strSQL = sbSQL.ToString();
             DataAccess da = new DataAccess();
             IDataParameter[] spars = new IDataParameter[4];
             spars[0] = da.AddParameter("@SPromoID", DataAccess.DataType.String);
