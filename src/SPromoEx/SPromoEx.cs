@@ -289,20 +289,20 @@ namespace Dorvitec.Business.SPromoEx
                     // row exists there. New strings are built and stored only when the rule has no
                     // cached row.
                     DataTable wheres = GetWhere(spromoID);
-                    string customerWhere, wherec, wherec2;
+                    string customerWhere, goodsConditionWhere, goodsContentWhere;
                     if (wheres.Rows.Count == 0)
                     {
                         customerWhere = GetCustomerWhere(spromoID);
-                        wherec = GetGoodsConditionWhere(spromoID);
-                        wherec2 = GetGoodsContentWhere(spromoID);
-                        SetWhere(spromoID, customerWhere, wherec, wherec2);
+                        goodsConditionWhere = GetGoodsConditionWhere(spromoID);
+                        goodsContentWhere = GetGoodsContentWhere(spromoID);
+                        SetWhere(spromoID, customerWhere, goodsConditionWhere, goodsContentWhere);
                     }
                     else
                     {
                         DataRow whereDr = wheres.Rows[0];
                         customerWhere = ConvertService.ConvertToString(whereDr["CustomerWhere"]);
-                        wherec = ConvertService.ConvertToString(whereDr["GoodsConditionWhere"]);
-                        wherec2 = ConvertService.ConvertToString(whereDr["GoodsContentWhere"]);
+                        goodsConditionWhere = ConvertService.ConvertToString(whereDr["GoodsConditionWhere"]);
+                        goodsContentWhere = ConvertService.ConvertToString(whereDr["GoodsContentWhere"]);
                     }
                     //客户
                     if (!CheckCustomer(da, spromoID, customerID, customerWhere))
@@ -311,13 +311,13 @@ namespace Dorvitec.Business.SPromoEx
                         continue;
                     }
                     //条件商品               
-                    if (!CheckConditionGoods(da, spromoID, tmpDetail, wherec))
+                    if (!CheckConditionGoods(da, spromoID, tmpDetail, goodsConditionWhere))
                     {
                         dr1.Delete();
                         continue;
                     }
                     //内容商品
-                    if (!CheckContentGoods(da, spromoID, tmpDetail, wherec2))
+                    if (!CheckContentGoods(da, spromoID, tmpDetail, goodsContentWhere))
                     {
                         dr1.Delete();
                         continue;
@@ -1535,7 +1535,7 @@ namespace Dorvitec.Business.SPromoEx
                     sbSQL.Length = 0;
                     sbSQL.AppendFormat("SELECT DISTINCT GroupID FROM [{0}]", tmp);
                     dt = dataAccess.ExecuteQueryDataTable(sbSQL.ToString());
-                    StringBuilder sbGroupCus = new StringBuilder();
+                    StringBuilder sbGroupGoods = new StringBuilder();
                     foreach (DataRow dr in dt.Rows)
                     {
                         StringBuilder sbItem = new StringBuilder();
@@ -1581,10 +1581,10 @@ namespace Dorvitec.Business.SPromoEx
                         }
                         if (sbItem.Length >= 1)
                         {
-                            sbGroupCus.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
+                            sbGroupGoods.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
                         }
                     }
-                    if (sbGroupCus.Length >= 1)
+                    if (sbGroupGoods.Length >= 1)
                     {
                         sbSQL.Length = 0;
                         sbSQL.AppendLine("UPDATE A SET _IsCondition=1");
@@ -1593,7 +1593,7 @@ namespace Dorvitec.Business.SPromoEx
                         sbSQL.AppendLine("INNER JOIN Goods G ON A.GoodsID=G.Goods_No");
                         // Groups are always OR-joined here, regardless of the group type property,
                         // and a line is flagged when it matches any group.
-                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupCus.Remove(0, 3));
+                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupGoods.Remove(0, 3));
                         cs = new DataAccess.CommandStruct();
                         cs.CommandText = sbSQL.ToString();
                         cs.CommandType = System.Data.CommandType.Text;
@@ -1636,7 +1636,7 @@ namespace Dorvitec.Business.SPromoEx
                     sbSQL.Length = 0;
                     sbSQL.AppendFormat("SELECT DISTINCT GroupID FROM [{0}]", tmp);
                     dt = dataAccess.ExecuteQueryDataTable(sbSQL.ToString());
-                    StringBuilder sbGroupCus = new StringBuilder();
+                    StringBuilder sbGroupGoods = new StringBuilder();
                     foreach (DataRow dr in dt.Rows)
                     {
                         StringBuilder sbItem = new StringBuilder();
@@ -1679,17 +1679,17 @@ namespace Dorvitec.Business.SPromoEx
                         }
                         if (sbItem.Length >= 1)
                         {
-                            sbGroupCus.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
+                            sbGroupGoods.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
                         }
                     }
-                    if (sbGroupCus.Length >= 1)
+                    if (sbGroupGoods.Length >= 1)
                     {
                         sbSQL.Length = 0;
                         sbSQL.AppendLine("UPDATE A SET _IsContent=1");
                         sbSQL.AppendFormat("FROM [{0}] A", tmpDetail);
                         sbSQL.AppendLine();
                         sbSQL.AppendLine("INNER JOIN Goods G ON A.GoodsID=G.Goods_No");
-                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupCus.Remove(0, 3));
+                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupGoods.Remove(0, 3));
                         cs = new DataAccess.CommandStruct();
                         cs.CommandText = sbSQL.ToString();
                         cs.CommandType = System.Data.CommandType.Text;
@@ -1778,7 +1778,7 @@ namespace Dorvitec.Business.SPromoEx
                     sbSQL.Length = 0;
                     sbSQL.AppendFormat("SELECT DISTINCT GroupID FROM [{0}]", tmp);
                     dt = dataAccess.ExecuteQueryDataTable(sbSQL.ToString());
-                    StringBuilder sbGroupCus = new StringBuilder();
+                    StringBuilder sbGroupGoods = new StringBuilder();
                     foreach (DataRow dr in dt.Rows)
                     {
                         StringBuilder sbItem = new StringBuilder();
@@ -1821,17 +1821,17 @@ namespace Dorvitec.Business.SPromoEx
                         }
                         if (sbItem.Length >= 1)
                         {
-                            sbGroupCus.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
+                            sbGroupGoods.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
                         }
                     }
-                    if (sbGroupCus.Length >= 1)
+                    if (sbGroupGoods.Length >= 1)
                     {
                         sbSQL.Length = 0;
                         sbSQL.AppendLine("UPDATE A SET _IsCondition=1");
                         sbSQL.AppendFormat("FROM [{0}] A", tmpDetail);
                         sbSQL.AppendLine();
                         sbSQL.AppendLine("INNER JOIN Goods G ON A.GoodsID=G.Goods_No");
-                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupCus.Remove(0, 3));
+                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupGoods.Remove(0, 3));
                         cs = new DataAccess.CommandStruct();
                         cs.CommandText = sbSQL.ToString();
                         cs.CommandType = System.Data.CommandType.Text;
@@ -1874,7 +1874,7 @@ namespace Dorvitec.Business.SPromoEx
                     sbSQL.Length = 0;
                     sbSQL.AppendFormat("SELECT DISTINCT GroupID FROM [{0}]", tmp);
                     dt = dataAccess.ExecuteQueryDataTable(sbSQL.ToString());
-                    StringBuilder sbGroupCus = new StringBuilder();
+                    StringBuilder sbGroupGoods = new StringBuilder();
                     foreach (DataRow dr in dt.Rows)
                     {
                         StringBuilder sbItem = new StringBuilder();
@@ -1917,17 +1917,17 @@ namespace Dorvitec.Business.SPromoEx
                         }
                         if (sbItem.Length >= 1)
                         {
-                            sbGroupCus.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
+                            sbGroupGoods.AppendFormat("OR ({0})", sbItem.Remove(0, 3));
                         }
                     }
-                    if (sbGroupCus.Length >= 1)
+                    if (sbGroupGoods.Length >= 1)
                     {
                         sbSQL.Length = 0;
                         sbSQL.AppendLine("UPDATE A SET _IsContent=1");
                         sbSQL.AppendFormat("FROM [{0}] A", tmpDetail);
                         sbSQL.AppendLine();
                         sbSQL.AppendLine("INNER JOIN Goods G ON A.GoodsID=G.Goods_No");
-                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupCus.Remove(0, 3));
+                        sbSQL.AppendFormat("WHERE A.lSale='销售' AND ({0})", sbGroupGoods.Remove(0, 3));
                         cs = new DataAccess.CommandStruct();
                         cs.CommandText = sbSQL.ToString();
                         cs.CommandType = System.Data.CommandType.Text;
