@@ -1575,7 +1575,7 @@ namespace Dorvitec.Business.SPromoEx
                             dataAccess.ExecuteNonQuery(sbSQL.ToString());
                             tmps.Add(tmpField);
                             sbItem.AppendFormat("AND EXISTS(SELECT * FROM [{0}] WHERE Value=[{1}].[{2}])",
-                            tmpField, "g", field);
+                            tmpField, SPromoEx.GoodsAlias, field);
                             sbSQL.AppendLine();
 
                         }
@@ -1673,7 +1673,7 @@ namespace Dorvitec.Business.SPromoEx
                             dataAccess.ExecuteNonQuery(cs);
                             tmps.Add(tmpField);
                             sbItem.AppendFormat("AND EXISTS(SELECT * FROM [{0}] WHERE Value=[{1}].[{2}])",
-                            tmpField, "g", field);
+                            tmpField, SPromoEx.GoodsAlias, field);
                             sbSQL.AppendLine();
 
                         }
@@ -1815,7 +1815,7 @@ namespace Dorvitec.Business.SPromoEx
                             dataAccess.ExecuteNonQuery(cs);
                             tmps.Add(tmpField);
                             sbItem.AppendFormat("AND EXISTS(SELECT * FROM [{0}] WHERE Value=[{1}].[{2}])",
-                            tmpField, "g", field);
+                            tmpField, SPromoEx.GoodsAlias, field);
                             sbSQL.AppendLine();
 
                         }
@@ -1911,7 +1911,7 @@ namespace Dorvitec.Business.SPromoEx
                             dataAccess.ExecuteNonQuery(cs);
                             tmps.Add(tmpField);
                             sbItem.AppendFormat("AND EXISTS(SELECT * FROM [{0}] WHERE Value=[{1}].[{2}])",
-                            tmpField, "g", field);
+                            tmpField, SPromoEx.GoodsAlias, field);
                             sbSQL.AppendLine();
 
                         }
@@ -2020,7 +2020,7 @@ namespace Dorvitec.Business.SPromoEx
                     {
                         DataRow drNew = drv.Row;
                         drNew["Discount"] = 1.00;
-                        drNew = CalByDiscount(drNew, -1, -1);
+                        CalByDiscount(drNew, -1, -1);
                     }
                     dv.RowFilter = "";
                     break;
@@ -2524,8 +2524,7 @@ namespace Dorvitec.Business.SPromoEx
         public static string GetOptions(string Options)
         {
             DataAccess da = new DataAccess();
-            DataAccess.CommandStruct cs;
-            cs = new DataAccess.CommandStruct();
+            DataAccess.CommandStruct cs = new DataAccess.CommandStruct();
             // ISNULL turns a NULL Data value into an empty string. A missing option row also
             // yields "", and the value is trimmed.
             cs.CommandText = "SELECT ISNULL(Data,'') FROM Options WHERE [Name]=@Name";
@@ -2535,7 +2534,7 @@ namespace Dorvitec.Business.SPromoEx
             cs.Parameters = spars;
             cs.CommandType = System.Data.CommandType.Text;
             DataTable dt = da.ExecuteQueryDataTable(cs);
-            if (!((dt != null && dt.Rows.Count > 0))) return "";
+            if (dt == null || dt.Rows.Count == 0) return "";
             return dt.Rows[0][0].ToString().Trim();
         }
 
@@ -2633,7 +2632,7 @@ namespace Dorvitec.Business.SPromoEx
                         // For negatives, subtracting 0.5 and then truncating toward zero mirrors
                         // the positive case: -7.5 becomes -8.0 and then -8, while -7.4 becomes
                         // -7.9 and then -7.
-                        ret = (int)(d + Convert.ToDecimal(-0.5));
+                        ret = (int)(d - 0.5M);
                     }
                     break;
                 case 3://元进位
